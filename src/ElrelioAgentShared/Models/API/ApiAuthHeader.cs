@@ -1,0 +1,6 @@
+namespace ElrelioAgentShared.Models.API
+{
+    public class ApiAuthHeader
+    {
+    }
+}
