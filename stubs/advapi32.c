@@ -37,7 +37,7 @@ int CredReadW(const WCHAR *target, uint32_t type, uint32_t flags, CREDENTIALW **
 {
     const char *store = getenv("CREDENTIAL_STORE");
     char path[4096], text[4096];
-    size_t used = snprintf(path, sizeof path - 256, "%s/", store ? store : ".");
+    size_t used = snprintf(path, sizeof path, "%s/", store ? store : ".");
     for (const WCHAR *c = target; *c && used < sizeof path - 1; c++)
         path[used++] = (char)*c;
     path[used] = 0;
