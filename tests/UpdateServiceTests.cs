@@ -121,10 +121,12 @@ namespace IxdeLia.Tests
             }
         }
 
-        [Fact]
-        public void NewerVersionIsDownloadedVerifiedAndInstalled()
+        [Theory]
+        [InlineData("agent-2.0.0.msi")]
+        [InlineData("agent-2.0.0.msi?signature=1")]
+        public void NewerVersionIsDownloadedVerifiedAndInstalled(string location)
         {
-            Offer("on");
+            Offer("on", location);
             new UpdateService().Execute();
             Assert.Equal(Msi, File.ReadAllBytes(_cachedMsi));
             string log = WaitForInstallerLog(5);

@@ -76,8 +76,8 @@ namespace IxdeLia.Services
         {
             bool fileOk = false;
             // The last URL segment becomes the local name, e.g. ".../agent-2.4.1.msi" gives
-            // "agent-2.4.1.msi"; any query string stays part of the name.
-            _fileName = Path.GetFileName(_availableUpdateResponse.MSILocation.Split('/').Last());
+            // "agent-2.4.1.msi"; a query string is not part of the name.
+            _fileName = Path.GetFileName(_availableUpdateResponse.MSILocation.Split('?')[0].Split('/').Last());
             _filePath = Path.Combine(SettingsService.CacheDirectory, _fileName);
             // Rejects names that would resolve outside the cache directory before anything is
             // written there.
