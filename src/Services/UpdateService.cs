@@ -3,7 +3,6 @@ using ElrelioAgentShared.Models.Secrets;
 using ElrelioAgentShared.Services.API;
 using ElrelioAgentShared.Services.Secrets;
 using log4net;
-using Microsoft.Deployment.WindowsInstaller;
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -25,7 +24,7 @@ namespace IxdeLia.Services
         public UpdateService()
         {
             _log = LogManager.GetLogger("UpdateService");
-            credentialService = new CredentialService((Session)null);
+            credentialService = new CredentialService(null);
         }
         /// <summary>
         /// Order matters: the cache is pruned before the download, so a freshly downloaded
@@ -52,7 +51,7 @@ namespace IxdeLia.Services
             string agentKey = FetchAgentKey();
             AgentCredential agentCredential = FetchAgentCredential(agentKey);
             AgentAuthHeader apiAuthHeader = new AgentAuthHeader(agentCredential.AgentKey, agentCredential.AgentSecret);
-            var client = new ApiClient(SettingsService.URL, apiAuthHeader, (ApiAuthHeader)null, (AwsAuthHeader)null, (Session)null);
+            var client = new ApiClient(SettingsService.URL, apiAuthHeader, null, null, null);
             _availableUpdateResponse = client.GetAvailableUpdates();
             _log.Info($"Version information: Current {SettingsService.InstalledVersion}\nReported: {_availableUpdateResponse.CurrentVersion}\nLatest: {_availableUpdateResponse.LatestVersion}");
             // Only the exact lowercase strings "on" and "once" enable updating; any other value,
