@@ -50,8 +50,8 @@ namespace IxdeLia.Services
             _log.Info("Checking for new version...");
             string agentKey = FetchAgentKey();
             AgentCredential agentCredential = FetchAgentCredential(agentKey);
-            AgentAuthHeader apiAuthHeader = new AgentAuthHeader(agentCredential.AgentKey, agentCredential.AgentSecret);
-            var client = new ApiClient(SettingsService.URL, apiAuthHeader, null, null, null);
+            AgentAuthHeader agentAuthHeader = new AgentAuthHeader(agentCredential.AgentKey, agentCredential.AgentSecret);
+            var client = new ApiClient(SettingsService.URL, agentAuthHeader, null, null, null);
             _availableUpdateResponse = client.GetAvailableUpdates();
             _log.Info($"Version information: Current {SettingsService.InstalledVersion}\nReported: {_availableUpdateResponse.CurrentVersion}\nLatest: {_availableUpdateResponse.LatestVersion}");
             // Only the exact lowercase strings "on" and "once" enable updating; any other value,
